@@ -360,9 +360,9 @@ namespace Evnolio.Windows
                 if (frameLength > framePeak) framePeak = frameLength;
             }
             else lineTooLong = true;
-            // Fires when the frame holds exactly the 14-byte prefix. A second preparation line
+            // Fires when the frame holds exactly the 13-byte prefix. A second preparation line
             // marks the stream invalid and poisons that line.
-            if (prep != null && frameLength == 14 && Exact("EVNOLIO_PREP=")) { if (prepCount != 0) { invalid = true; lineTooLong = true; } prepLine = true; prepLength = 0; }
+            if (prep != null && frameLength == 13 && Exact("EVNOLIO_PREP=")) { if (prepCount != 0) { invalid = true; lineTooLong = true; } prepLine = true; prepLength = 0; }
         }
 
         /// <summary>
