@@ -23,7 +23,6 @@
 #define STATUS_NOT_A_DIRECTORY 0xC0000103u
 #define STATUS_REPARSE_POINT_ENCOUNTERED 0xC000050Bu
 #define FILE_OPEN_IF 3u
-#define FILE_CREATE 2u
 #define FILE_DIRECTORY_FILE 0x00000001u
 #define FILE_OPEN_REPARSE_POINT 0x00200000u
 
@@ -67,7 +66,7 @@ int32_t NtCreateFile(intptr_t *handle, uint32_t access, const object_attributes 
     int root = attributes->root_directory == 0 ? AT_FDCWD : (int)attributes->root_directory;
     int directory = (options & FILE_DIRECTORY_FILE) != 0;
     uint32_t information = 1; /* FILE_OPENED */
-    if (directory && (disposition == FILE_OPEN_IF || disposition == FILE_CREATE))
+    if (directory && disposition == FILE_OPEN_IF)
     {
         if (mkdirat(root, name, 0777) == 0) information = 2; /* FILE_CREATED */
         else if (errno != EEXIST) return (int32_t)(errno == ENOENT ? STATUS_OBJECT_PATH_NOT_FOUND : status_of(errno));

@@ -56,7 +56,6 @@ namespace Evnolio.Windows
                     try { preparation = runtime.StandardOutput.PreparationResult(); }
                     catch (Exception exception) { preparation = exception.Message; }
                     Console.WriteLine("preparation=" + preparation);
-                    if (!committed) Console.Error.WriteLine("Die Arbeit wurde nicht bestaetigt.");
                     return committed ? work.ExitCode : 1;
                 }
             }
