@@ -19,12 +19,15 @@ namespace Evnolio.Windows.Tests
         {
             var output = Read("EVNOLIO_DU_INSTALL\r\nEVNOLIO_PREP=ok\r\nEVNOLIO_CLEANUP_BOUND\n", true);
             var extra = Read("EVNOLIO_DU_INSTALL extra\n", false);
+            var split = Read(new string('a', 4093) + "\xF0\x9F\x98\x80" + new string('a', 4095) + "\nEVNOLIO_DU_INSTALL\n", false);
 
             Assert.False(output.Error);
             Assert.Equal("ok", output.PreparationResult());
             Assert.True(output.InstallRequested);
             Assert.True(output.CleanupBound);
             Assert.False(extra.InstallRequested);
+            Assert.False(split.Error);
+            Assert.True(split.InstallRequested);
         }
 
         [Theory]

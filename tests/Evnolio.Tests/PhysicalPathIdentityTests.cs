@@ -54,6 +54,7 @@ namespace Evnolio.Windows.Tests
 
                 Assert.Throws<IOException>(() => PhysicalPathIdentity.OpenOrCreateStableDirectoryChain(lease, "app", ".."));
                 Assert.Throws<IOException>(() => PhysicalPathIdentity.OpenOrCreateStableDirectoryChain(lease, "app/cache"));
+                Assert.Equal(root, PhysicalPathIdentity.GetStablePathWithin(lease, Path.GetPathRoot(root)));
             }
 
             using (var sibling = PhysicalPathIdentity.OpenStableDirectory(Folder("root2")))
@@ -88,6 +89,7 @@ namespace Evnolio.Windows.Tests
             Assert.Equal(Path.Combine(real, "sub", "new", "x"), PhysicalPathIdentity.ResolvePotential(Path.Combine(folder, "link", "sub", "new", "x")));
             Assert.True(PhysicalPathIdentity.IsSameOrDescendantPotential(Path.Combine(folder, "link", "sub", "new"), real));
             Assert.False(PhysicalPathIdentity.IsSameOrDescendantPotential(real + "2", real));
+            Assert.True(PhysicalPathIdentity.IsSameOrDescendantPotential(real, Path.GetPathRoot(real)));
         }
     }
 }

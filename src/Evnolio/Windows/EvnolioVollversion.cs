@@ -226,7 +226,7 @@ namespace Evnolio.Windows
         /// </summary>
         private readonly byte[] retained = new byte[64 * 1024];
         private readonly byte[] block = new byte[4096];
-        private readonly char[] decoded = new char[4096];
+        private readonly char[] decoded = new char[4097];
         /// <summary>
         /// Holds the current line, up to 1024 bytes, for exact marker matching.
         /// </summary>
@@ -270,7 +270,7 @@ namespace Evnolio.Windows
         public int DecoderPeak { get { lock (gate) return decoderPeak; } }
         public int FramePeak { get { lock (gate) return framePeak; } }
         public int QueuePeak { get { return 0; } }
-        public int ExplicitBufferBytes { get { return 78852 + (prep == null ? 0 : prep.Length); } }
+        public int ExplicitBufferBytes { get { return 78854 + (prep == null ? 0 : prep.Length); } }
         /// <summary>
         /// Saturates instead of overflowing: adding 5 to long.MaxValue - 2 returns long.MaxValue.
         /// </summary>

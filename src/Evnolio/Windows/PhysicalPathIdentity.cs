@@ -459,7 +459,7 @@ namespace Evnolio.Windows
 
             if (!normalizedPath.Equals(normalizedRoot, StringComparison.OrdinalIgnoreCase))
             {
-                var prefix = normalizedRoot + System.IO.Path.DirectorySeparatorChar;
+                var prefix = normalizedRoot.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
                 if (!normalizedPath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new IOException(
@@ -956,19 +956,17 @@ namespace Evnolio.Windows
                 rootIdentity,
                 StringComparison.OrdinalIgnoreCase)
                 || candidateIdentity.StartsWith(
-                    rootIdentity + System.IO.Path.DirectorySeparatorChar,
+                    rootIdentity.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar,
                     StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
-        /// Makes the path absolute against the current directory and drops trailing separators, so
-        /// C:\Data\ and C:\Data compare equal.
+        /// Makes the path absolute against the current directory and drops a trailing separator, so
+        /// C:\Data\ and C:\Data compare equal; a root such as C:\ keeps its separator.
         /// </summary>
         private static string Normalize(string path)
         {
-            return System.IO.Path.GetFullPath(path).TrimEnd(
-                System.IO.Path.DirectorySeparatorChar,
-                System.IO.Path.AltDirectorySeparatorChar);
+            return System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(path));
         }
     }
 }
