@@ -38,7 +38,7 @@ namespace Evnolio.Windows
         /// order. Only Basic.Flags is ever set; everything else stays zero.
         /// </summary>
         [StructLayout(LayoutKind.Sequential)] struct BasicLimit { public long ProcessTime; public long JobTime; public uint Flags; public UIntPtr MinWorkingSet; public UIntPtr MaxWorkingSet; public uint ActiveProcesses; public UIntPtr Affinity; public uint Priority; public uint Scheduling; }
-        [StructLayout(LayoutKind.Sequential)] struct IoCounters { public ulong A, B, C, D, E, F; }
+        [StructLayout(LayoutKind.Sequential)] struct IoCounters { public ulong ReadOperationCount, WriteOperationCount, OtherOperationCount, ReadTransferCount, WriteTransferCount, OtherTransferCount; }
         [StructLayout(LayoutKind.Sequential)] struct ExtendedLimit { public BasicLimit Basic; public IoCounters Io; public UIntPtr ProcessMemory, JobMemory, PeakProcessMemory, PeakJobMemory; }
 
         /// <summary>
