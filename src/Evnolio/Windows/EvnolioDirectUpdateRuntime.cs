@@ -260,7 +260,7 @@ namespace Evnolio.Windows
         /// <summary>
         /// Any output past 64 KiB counts as an error, as do invalid UTF-8 and read failures.
         /// </summary>
-        public bool Error { get { lock (gate) return invalid || consumed > 64 * 1024L; } }
+        public bool Error { get { lock (gate) return invalid || consumed > retained.Length; } }
         public bool InstallRequested { get { lock (gate) return installRequested; } }
         public bool CleanupBound { get { lock (gate) return cleanupBound; } }
         public long Consumed { get { lock (gate) return consumed; } }
